@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using StandInService;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Torritix.Pla.P1.MessageClient.Tests
+{
+    /// <summary>
+    /// Each test gets its own data folder, WMI file and stand-in service on free ports; QueueMessageClient is disposed after it.
+    /// </summary>
+    public abstract class ClientTestBase : IDisposable
+    {
+        protected const string Manufacturer = "Test Maker";
+        protected readonly string DataFolder = Path.Combine(Path.GetTempPath(), "mc-tests", Guid.NewGuid().ToString("N"));
+        protected readonly StandInServer Server;
+        protected readonly BlockingCollection<Exception> Raised = new BlockingCollection<Exception>();
+        protected QueueMessageClient Client;
+
+        protected ClientTestBase()
+        {
+            Directory.CreateDirectory(DataFolder);
+            string wmiFile = Path.Combine(DataFolder, "wmi.json");
+            File.WriteAllText(wmiFile, "{\"Win32_ComputerSystem\":{\"Manufacturer\":\"" + Manufacturer + "\",\"Model\":\"T-1000\"},"
+                + "\"Win32_BIOS\":{\"SerialNumber\":\"SN-42\"},\"Win32_ComputerSystemProduct\":{\"IdentifyingNumber\":\"TAG-7\"},"
+                + "\"Win32_OperatingSystem\":{\"Version\":\"10.0.19045\",\"OperatingSystemSKU\":48}}");
+            Environment.SetEnvironmentVariable("WMI_STANDIN_FILE", wmiFile);
+
+            Server = new StandInServer
+            {
+                HttpUrl = $"http://127.0.0.1:{StandInServer.FreePort()}/",
+                AmqpPort = StandInServer.FreePort(),
+                ApiKey = "test-api-key",
+                SecretKey = "test-secret-key"
+            };
+        }
+
+        protected string KeyFolder => Path.Combine(DataFolder, Server.ApiKey);
+
+        protected MessageClientConfiguration Configuration(string folder = null) => new MessageClientConfiguration
+        {
+            WebSvcEndPoint = Server.HttpUrl,
+            ApiKey = Server.ApiKey,
+            SecretKey = Server.SecretKey,
+            FolderPath = folder ?? DataFolder,
+            ApplicationVersion = "2.1.0",
+            Timeout = 5
+        };
+
+        protected QueueMessageClient Connect(MessageClientConfiguration configuration = null)
+        {
+            Client = QueueMessageClient.GetInstance(configuration ?? Configuration(), Decrypt);
+            Client.ExceptionEvent += (sender, e) => Raised.Add(e.Exception);
+            return Client;
+        }
+
+        protected static string Encrypt(string value) => Convert.ToBase64String(Encoding.UTF8.GetBytes(value));
+
+        private static string Decrypt(string value) => Encoding.UTF8.GetString(Convert.FromBase64String(value));
+
+        protected string[] QueuedFiles() => Directory.Exists(KeyFolder) ? Directory.GetFiles(KeyFolder, "*.txt", SearchOption.AllDirectories) : new string[0];
+
+        protected Exception WaitRaised()
+        {
+            Exception raised;
+            Assert.True(Raised.TryTake(out raised, TimeSpan.FromSeconds(30)), "ExceptionEvent was not raised");
+            return raised;
+        }
+
+        /// <summary>
+        /// The event with this EUID as the stand-in service received it, and how it came.
+        /// </summary>
+        protected JObject Received(string euid, out string channel)
+        {
+            ReceivedEvent found = null;
+            WaitUntil(() => (found = Server.Received.FirstOrDefault(e => (string)JObject.Parse(e.Json)["EUID"] == euid)) != null);
+            channel = found.Channel;
+            return JObject.Parse(found.Json);
+        }
+
+        protected JObject Received(string euid)
+        {
+            string channel;
+            return Received(euid, out channel);
+        }
+
+        protected static void WaitUntil(Func<bool> condition, int seconds = 30)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                Thread.Sleep(100);
+            }
+        }
+
+        public virtual void Dispose()
+        {
+            Client?.Dispose();
+            Server.Dispose();
+            try { Directory.Delete(DataFolder, true); } catch (IOException) { }
+        }
+    }
+}
