@@ -2,8 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using StandInService;
 using Xunit;
@@ -18,6 +21,7 @@ namespace Torritix.Pla.P1.MessageClient.Tests
     public abstract class ClientTestBase : IDisposable
     {
         protected const string Manufacturer = "Test Maker";
+        protected const string NotLoopbackUrl = "http://telemetry.invalid/"; // the framework never sends a loopback address through a proxy
         protected readonly string DataFolder = Path.Combine(Path.GetTempPath(), "mc-tests", Guid.NewGuid().ToString("N"));
         protected readonly StandInServer Server;
         protected readonly BlockingCollection<Exception> Raised = new BlockingCollection<Exception>();
@@ -97,6 +101,47 @@ namespace Torritix.Pla.P1.MessageClient.Tests
             {
                 Assert.True(DateTime.UtcNow < end, "timed out");
                 Thread.Sleep(100);
+            }
+        }
+
+        /// <summary>
+        /// A proxy on a free port that answers every request with 407.
+        /// </summary>
+        protected static TcpListener StartProxyAskingForAuthentication()
+        {
+            var proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            Task.Run(() => AnswerProxyAuthenticationRequired(proxy));
+            return proxy;
+        }
+
+        private static void AnswerProxyAuthenticationRequired(TcpListener proxy)
+        {
+            try
+            {
+                while (true)
+                {
+                    using (TcpClient connection = proxy.AcceptTcpClient())
+                    using (NetworkStream stream = connection.GetStream())
+                    {
+                        var request = new StringBuilder();
+                        var buffer = new byte[4096];
+                        int read;
+                        while (!request.ToString().Contains("\r\n\r\n") && (read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            request.Append(Encoding.ASCII.GetString(buffer, 0, read));
+                        }
+                        byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        stream.Write(answer, 0, answer.Length);
+                        connection.Client.Shutdown(SocketShutdown.Send);
+                        stream.ReadTimeout = 2000;
+                        while (stream.Read(buffer, 0, buffer.Length) > 0) { }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // The listener was stopped.
             }
         }
 

@@ -58,6 +58,9 @@ namespace Torritix.Pla.P1.MessageClient.Tests
             Assert.Equal("2.1.0", (string)pingEvent["AppVersion"]);
             Assert.Equal((string)pingEvent["DAID"], (string)heartbeatEvent["DAID"]);
             Assert.NotEmpty((string)pingEvent["DAID"]);
+
+            Client.Dispose();
+            Assert.Equal((string)pingEvent["DAID"], (string)Received(Connect().OneTimePing().EUID)["DAID"]);
         }
 
         [Fact]
@@ -176,47 +179,15 @@ namespace Torritix.Pla.P1.MessageClient.Tests
         [Fact]
         public void ProxyAskingForAuthentication()
         {
-            var proxy = new TcpListener(IPAddress.Loopback, 0);
-            proxy.Start();
-            Task.Run(() => AnswerProxyAuthenticationRequired(proxy));
+            TcpListener proxy = StartProxyAskingForAuthentication();
             var configuration = Configuration();
             configuration.UserProxy = new ProxySettings { Proxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port) };
-            configuration.WebSvcEndPoint = "http://telemetry.invalid/"; // the framework never sends a loopback address through a proxy
+            configuration.WebSvcEndPoint = NotLoopbackUrl;
             Connect(configuration);
 
             Assert.IsType<ProxySettingException>(Client.OneTimePing().Exception);
             Assert.IsType<ProxySettingException>(WaitRaised());
             proxy.Stop();
-        }
-
-        private static void AnswerProxyAuthenticationRequired(TcpListener proxy)
-        {
-            try
-            {
-                while (true)
-                {
-                    using (TcpClient connection = proxy.AcceptTcpClient())
-                    using (NetworkStream stream = connection.GetStream())
-                    {
-                        var request = new StringBuilder();
-                        var buffer = new byte[4096];
-                        int read;
-                        while (!request.ToString().Contains("\r\n\r\n") && (read = stream.Read(buffer, 0, buffer.Length)) > 0)
-                        {
-                            request.Append(Encoding.ASCII.GetString(buffer, 0, read));
-                        }
-                        byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-                        stream.Write(answer, 0, answer.Length);
-                        connection.Client.Shutdown(SocketShutdown.Send);
-                        stream.ReadTimeout = 2000;
-                        while (stream.Read(buffer, 0, buffer.Length) > 0) { }
-                    }
-                }
-            }
-            catch (Exception)
-            {
-                // The listener was stopped.
-            }
         }
 
         [Fact]

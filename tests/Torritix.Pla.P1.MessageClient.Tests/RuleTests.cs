@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -66,24 +68,43 @@ namespace Torritix.Pla.P1.MessageClient.Tests
         [Fact]
         public void FailedBatchPutsItsFilesBack()
         {
-            MessageHelper.QueueEvent(new SoftwareEvent(SoftwareEventType.HB).GetEventJson(), Server.ApiKey, DataFolder);
-            MessageHelper.QueueEvent(new SoftwareEventCounter("Tag").GetEventJson(), Server.ApiKey, DataFolder);
-            FileHelper.SaveEndPointDataFile(Path.Combine(KeyFolder, "EventHubProfile.json"), new EndPointInfo
-            {
-                NamespaceUrl = $"sb://127.0.0.1:{StandInServer.FreePort()}/",
-                EventHubName = "telemetry",
-                Publisher = "SN-42",
-                Token = "SharedAccessSignature sr=none",
-                ExpiresUtc = DateTime.UtcNow.AddHours(1),
-                ProtocolOrder = "AMQP"
-            });
-            string[] queued = QueuedFiles().OrderBy(file => file).ToArray();
+            string[] queued = QueueTwoEvents($"sb://127.0.0.1:{StandInServer.FreePort()}/", "AMQP");
 
             Exception failure = Assert.ThrowsAny<Exception>(() => MessageHelper.SendBatchEvents(Configuration(), DataFolder, 10, new DecryptionHelper(null)));
 
             Assert.Equal(true, failure.Data[SettingHelper.GetOfflineExceptionName()]);
             Assert.Equal(queued, QueuedFiles().OrderBy(file => file));
             Assert.False(Directory.Exists(Path.Combine(KeyFolder, "queue")));
+        }
+
+        [Fact]
+        public void BatchRefusedByTheProxyIsPutBackAsAProxyFailure()
+        {
+            string[] queued = QueueTwoEvents(NotLoopbackUrl, "HTTPS");
+            TcpListener proxy = StartProxyAskingForAuthentication();
+            var configuration = Configuration();
+            configuration.UserProxy = new ProxySettings { Proxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port) };
+
+            Assert.Throws<ProxySettingException>(() => MessageHelper.SendBatchEvents(configuration, DataFolder, 10, new DecryptionHelper(null)));
+
+            Assert.Equal(queued, QueuedFiles().OrderBy(file => file));
+            proxy.Stop();
+        }
+
+        private string[] QueueTwoEvents(string namespaceUrl, string protocolOrder)
+        {
+            MessageHelper.QueueEvent(new SoftwareEvent(SoftwareEventType.HB).GetEventJson(), Server.ApiKey, DataFolder);
+            MessageHelper.QueueEvent(new SoftwareEventCounter("Tag").GetEventJson(), Server.ApiKey, DataFolder);
+            FileHelper.SaveEndPointDataFile(Path.Combine(KeyFolder, "EventHubProfile.json"), new EndPointInfo
+            {
+                NamespaceUrl = namespaceUrl,
+                EventHubName = "telemetry",
+                Publisher = "SN-42",
+                Token = "SharedAccessSignature sr=none",
+                ExpiresUtc = DateTime.UtcNow.AddHours(1),
+                ProtocolOrder = protocolOrder
+            });
+            return QueuedFiles().OrderBy(file => file).ToArray();
         }
 
         [Fact]
