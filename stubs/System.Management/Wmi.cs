@@ -49,8 +49,6 @@ namespace System.Management
 
         internal ManagementObjectCollection(List<ManagementObject> objects) { this.objects = objects; }
 
-        public int Count { get { return objects.Count; } }
-
         public IEnumerator GetEnumerator() { return objects.GetEnumerator(); }
     }
 
