@@ -94,6 +94,15 @@ namespace Torritix.Pla.P1.MessageClient.Tests
             return Received(euid, out channel);
         }
 
+        protected static void SleepUntil(DateTime utc)
+        {
+            TimeSpan left = utc.ToUniversalTime().AddMilliseconds(300) - DateTime.UtcNow;
+            if (left > TimeSpan.Zero)
+            {
+                Thread.Sleep(left);
+            }
+        }
+
         protected static void WaitUntil(Func<bool> condition, int seconds = 30)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);

@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Torritix.Pla.P1.Common;
@@ -156,7 +155,7 @@ namespace Torritix.Pla.P1.MessageClient.Tests
         public void ShutdownPolicy()
         {
             Server.ShutdownCode = ((int)ServicePolicyCode.ShutdownActive).ToString();
-            Server.ShutdownDays = 4.0 / 86400;
+            Server.ShutdownDays = 8.0 / 86400;
             Server.Start();
             Connect();
 
@@ -171,7 +170,7 @@ namespace Torritix.Pla.P1.MessageClient.Tests
             Client.ScheduleStop();
 
             Server.ShutdownCode = null;
-            Thread.Sleep(4000);
+            SleepUntil(FileHelper.ReadJsonFile<Common.Dto.ShutdownPolicy>(Path.Combine(DataFolder, Server.ApiKey + ".policy")).ExpiresUtc);
             Assert.True(Client.Heartbeat().Success);
         }
 

@@ -110,7 +110,7 @@ namespace Torritix.Pla.P1.MessageClient.Tests
         [Fact]
         public void CachedEndpointIsReusedUntilItExpires()
         {
-            Server.TokenMinutes = 3.0 / 60;
+            Server.TokenMinutes = 5.0 / 60;
             Server.Start();
             Connect();
 
@@ -118,7 +118,7 @@ namespace Torritix.Pla.P1.MessageClient.Tests
             Assert.True(Client.Heartbeat().Success);
             Assert.Equal(1, Server.EndpointRequests);
 
-            Thread.Sleep(3500);
+            SleepUntil(FileHelper.GetEndPointInfoFromFile(Path.Combine(KeyFolder, "EventHubProfile.json")).ExpiresUtc);
             Assert.True(Client.Heartbeat().Success);
             Assert.Equal(2, Server.EndpointRequests);
         }
