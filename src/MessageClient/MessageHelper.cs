@@ -657,6 +657,7 @@ namespace Torritix.Pla.P1.MessageClient
                                             }
                                             else
                                             {
+                                                File.Move(workPath, sourcePath);
                                                 break;
                                             }
                                         }

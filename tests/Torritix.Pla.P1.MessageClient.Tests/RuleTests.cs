@@ -91,6 +91,27 @@ namespace Torritix.Pla.P1.MessageClient.Tests
             proxy.Stop();
         }
 
+        [Fact]
+        public void EventsPastOneBatchAreAllSentAndNoneLeftInTheWorkingFolder()
+        {
+            var random = new Random(10);
+            var euids = new List<string>();
+            for (int i = 0; i < 5; i++)
+            {
+                var xml = new byte[40000]; // about 53,000 characters of Base64 each, over 256 KB together
+                random.NextBytes(xml);
+                string eventJson = new HardwareDdvEvent(HardwareEventType.DdvSummaryDaily, xml).GetEventJson();
+                euids.Add((string)JObject.Parse(eventJson)["EUID"]);
+                MessageHelper.QueueEvent(eventJson, Server.ApiKey, DataFolder);
+            }
+            Server.Start();
+
+            MessageHelper.SendBatchEvents(Configuration(), DataFolder, 10, new DecryptionHelper(null));
+
+            Assert.Equal(euids.OrderBy(id => id), Server.Received.Select(e => (string)JObject.Parse(e.Json)["EUID"]).OrderBy(id => id));
+            Assert.Empty(QueuedFiles());
+        }
+
         private string[] QueueTwoEvents(string namespaceUrl, string protocolOrder)
         {
             MessageHelper.QueueEvent(new SoftwareEvent(SoftwareEventType.HB).GetEventJson(), Server.ApiKey, DataFolder);
