@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Text;
+using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.IO;
@@ -580,7 +581,7 @@ namespace Torritix.Pla.P1.MessageClient
                                         fields = MessageTransformer.RemoveField(fields, "isEvEmpty");
 
                                         step = "Update Event sent time";
-                                        MessageTransformer.FieldsUpdate(fields, "ESTS", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff"), false, true);
+                                        MessageTransformer.FieldsUpdate(fields, "ESTS", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture), false, true);
 
                                         string eventValue = MessageTransformer.ValueFromFields(fields, "EV");
 
@@ -786,6 +787,10 @@ namespace Torritix.Pla.P1.MessageClient
                                 throw new Exception("EventHub Send Failure") { Data = { { SettingHelper.GetOfflineExceptionName(), true } } };
                             }
                         }
+                        else
+                        {
+                            retryCount++;
+                        }
 
                         if (invalidEventFileList.Count > 0)
                         {
@@ -916,7 +921,7 @@ namespace Torritix.Pla.P1.MessageClient
                     fields = MessageTransformer.RemoveField(fields, "IsComplexEvent");
                     fields = MessageTransformer.RemoveField(fields, "isEvEmpty");
 
-                    MessageTransformer.FieldsUpdate(fields, "ESTS", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff"), false, true);
+                    MessageTransformer.FieldsUpdate(fields, "ESTS", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture), false, true);
 
                     string eventValue = MessageTransformer.ValueFromFields(fields, "EV");
 
@@ -1037,6 +1042,10 @@ namespace Torritix.Pla.P1.MessageClient
                 try
                 {
                     validJson = Utility.ValidateJson(json);
+                    if (!validJson)
+                    {
+                        break;
+                    }
                 }
                 catch (JsonException)
                 {

@@ -182,9 +182,12 @@ namespace Torritix.Pla.P1.MessageClient.Tests
             configuration.UserProxy = new ProxySettings { Proxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port) };
             configuration.WebSvcEndPoint = NotLoopbackUrl;
             Connect(configuration);
+            Client.ExceptionEvent += (sender, e) => Raised.Add(e.Exception);
 
             Assert.IsType<ProxySettingException>(Client.OneTimePing().Exception);
             Assert.IsType<ProxySettingException>(WaitRaised());
+            Assert.IsType<ProxySettingException>(WaitRaised());
+            Assert.Single(QueuedFiles());
             proxy.Stop();
         }
 

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using StandInService;
@@ -110,6 +112,11 @@ namespace Torritix.Pla.P1.MessageClient.Tests
 
             Assert.Equal(euids.OrderBy(id => id), Server.Received.Select(e => (string)JObject.Parse(e.Json)["EUID"]).OrderBy(id => id));
             Assert.Empty(QueuedFiles());
+
+            // Passes that take no file count against the retry bound: the job ends and the event stays queued.
+            MessageHelper.QueueEvent(new SoftwareEvent(SoftwareEventType.HB).GetEventJson(), Server.ApiKey, DataFolder);
+            Assert.True(Task.Run(() => MessageHelper.SendBatchEvents(Configuration(), DataFolder, 0, new DecryptionHelper(null))).Wait(TimeSpan.FromSeconds(30)));
+            Assert.Single(QueuedFiles());
         }
 
         private string[] QueueTwoEvents(string namespaceUrl, string protocolOrder)
@@ -147,31 +154,45 @@ namespace Torritix.Pla.P1.MessageClient.Tests
         [Fact]
         public void BuiltMessagesHoldTheMinimalSchema()
         {
-            var device = new DeviceProfile
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH"); // its calendar counts Buddhist years
+            try
             {
-                SerialNumber = "SN-42", ServiceTag = "TAG-7", Manufacturer = Manufacturer, Model = "T-1000",
-                OsProfile = new OsProfile { GeoId = "244", OsVersion = "10.0", OSSKU = "48", OsLanguage = "en-US", OobeDate = "2020-01-01 00:00:00.000" }
-            };
-            var application = new ApplicationProfile { ApplicationKey = "key", DeviceApplicationId = Guid.NewGuid(), ApplicationVersion = "2.1.0" };
-            string[] events =
-            {
-                new SoftwareEvent(SoftwareEventType.OTP).GetEventJson(),
-                new SoftwareEventCounter("Counted").GetEventJson(),
-                new SoftwareMetricEvent("Metric", "1.5", false).GetEventJson(),
-                new SoftwareComplexEvent("Complex", new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("a", "b") }, false).GetEventJson(),
-                new HardwareDdvEvent(HardwareEventType.DdvSummaryDaily, new byte[] { 1, 2 }).GetEventJson()
-            };
+                var device = new DeviceProfile
+                {
+                    SerialNumber = "SN-42", ServiceTag = "TAG-7", Manufacturer = Manufacturer, Model = "T-1000",
+                    OsProfile = new OsProfile { GeoId = "244", OsVersion = "10.0", OSSKU = "48", OsLanguage = "en-US", OobeDate = "2020-01-01 00:00:00.000" }
+                };
+                var application = new ApplicationProfile { ApplicationKey = "key", DeviceApplicationId = Guid.NewGuid(), ApplicationVersion = "2.1.0" };
+                string[] events =
+                {
+                    new SoftwareEvent(SoftwareEventType.OTP).GetEventJson(),
+                    new SoftwareEventCounter("Counted").GetEventJson(),
+                    new SoftwareMetricEvent("Metric", "1.5", false).GetEventJson(),
+                    new SoftwareComplexEvent("Complex", new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("a", "b") }, false).GetEventJson(),
+                    new HardwareDdvEvent(HardwareEventType.DdvSummaryDaily, new byte[] { 1, 2 }).GetEventJson()
+                };
 
-            foreach (string eventJson in events)
-            {
-                string message = MessageHelper.BuildMessage(eventJson, device, application, new DecryptionHelper(null));
-                MessageSchema.ValidateMinimalMessageSchema(message);
-                Assert.Null(JObject.Parse(message)["IsComplexEvent"]);
+                foreach (string eventJson in events)
+                {
+                    string message = MessageHelper.BuildMessage(eventJson, device, application, new DecryptionHelper(null));
+                    MessageSchema.ValidateMinimalMessageSchema(message);
+                    foreach (string stamp in new[] { MessageSchema.EventCreatedUtc, MessageSchema.EventSentUtc })
+                    {
+                        DateTime time = DateTime.ParseExact((string)JObject.Parse(message)[stamp], "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                        Assert.InRange(time, DateTime.UtcNow.AddHours(-1), DateTime.UtcNow);
+                    }
+                    Assert.Null(JObject.Parse(message)["IsComplexEvent"]);
 
-                string incomplete = MessageTransformer.FieldsToMessage(MessageTransformer.RemoveField(MessageTransformer.MessageToFields(message), "GeoId"));
-                Assert.Throws<MessageSchemaException>(() => MessageSchema.ValidateMinimalMessageSchema(incomplete));
+                    string incomplete = MessageTransformer.FieldsToMessage(MessageTransformer.RemoveField(MessageTransformer.MessageToFields(message), "GeoId"));
+                    Assert.Throws<MessageSchemaException>(() => MessageSchema.ValidateMinimalMessageSchema(incomplete));
+                }
+                Assert.Throws<MessageSchemaException>(() => MessageSchema.ValidateMinimalMessageSchema("{}"));
             }
-            Assert.Throws<MessageSchemaException>(() => MessageSchema.ValidateMinimalMessageSchema("{}"));
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }

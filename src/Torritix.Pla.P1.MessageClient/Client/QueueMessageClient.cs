@@ -198,7 +198,7 @@ namespace Torritix.Pla.P1.MessageClient
             catch(FolderPathException ex)
             {
                 ExceptionReachedEventArgs args = new ExceptionReachedEventArgs(ex);
-                ExceptionEvent?.BeginInvoke(this, args, null, null);
+                Task.Run(() => ExceptionEvent?.Invoke(this, args));
             }
             catch (Exception ex)
             {
@@ -715,7 +715,7 @@ namespace Torritix.Pla.P1.MessageClient
                 result.Message = eventProcess;
                 SDKLogger.Error(traceData, eventProcess, ex);
                 ExceptionReachedEventArgs args = new ExceptionReachedEventArgs(ex);
-                ExceptionEvent?.BeginInvoke(this, args, null, null);
+                Task.Run(() => ExceptionEvent?.Invoke(this, args));
             }
             catch (ServicePolicyException ex)
             {
@@ -724,7 +724,7 @@ namespace Torritix.Pla.P1.MessageClient
                 result.Message = eventProcess;
                 SDKLogger.Error(traceData, eventProcess, ex);
                 ExceptionReachedEventArgs args = new ExceptionReachedEventArgs(ex);
-                ExceptionEvent?.BeginInvoke(this, args, null, null);
+                Task.Run(() => ExceptionEvent?.Invoke(this, args));
             }
             catch (ProxySettingException ex)
             {
@@ -733,7 +733,7 @@ namespace Torritix.Pla.P1.MessageClient
                 result.Message = eventProcess;
                 SDKLogger.Error(traceData, eventProcess, ex);
                 ExceptionReachedEventArgs args = new ExceptionReachedEventArgs(ex);
-                ExceptionEvent?.BeginInvoke(this, args, null, null);
+                Task.Run(() => ExceptionEvent?.Invoke(this, args));
             }
             catch (Exception ex)
             {
@@ -878,7 +878,7 @@ namespace Torritix.Pla.P1.MessageClient
 
         private void ExceptionReached(object sender, ExceptionReachedEventArgs e)
         {
-            ExceptionEvent?.BeginInvoke(sender, e, null, null);
+            Task.Run(() => ExceptionEvent?.Invoke(sender, e));
         }
 
         #region Hw Logic

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Torritix.Pla.P1.Common;
 using Torritix.Pla.P1.Common.Dto;
 
@@ -20,7 +21,7 @@ namespace Torritix.Pla.P1.MessageClient
             MessageTransformer.FieldsUpdate(fields, MessageSchema.EventUniqueId, eventProfile.EventUniqueId.ToString(), false, true);
             MessageTransformer.FieldsUpdate(fields, MessageSchema.EventTelemetryType, telemetryType, false, true);
             MessageTransformer.FieldsUpdate(fields, MessageSchema.EventTypeTag, eventType, false, true);
-            MessageTransformer.FieldsUpdate(fields, MessageSchema.EventCreatedUtc, eventProfile.EventCreatedUtc.ToString("yyyy-MM-dd HH:mm:ss.fff"), false, true);
+            MessageTransformer.FieldsUpdate(fields, MessageSchema.EventCreatedUtc, eventProfile.EventCreatedUtc.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture), false, true);
             MessageTransformer.FieldsUpdate(fields, MessageSchema.SdkVersion, eventProfile.SRC, false, true);
 
             if (eventValue != null)

@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System;
+using System.Globalization;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -143,7 +144,7 @@ namespace Torritix.Pla.P1.MessageClient
                     var date = new DateTime(systemTime.Year, systemTime.Month, systemTime.Day, systemTime.Hour,
                         systemTime.Minute, systemTime.Second, systemTime.Milliseconds);
 
-                    oobe = date.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.fff");
+                    oobe = date.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
                 }
             }
             catch (Exception ex)
