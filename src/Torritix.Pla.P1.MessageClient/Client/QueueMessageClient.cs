@@ -198,7 +198,7 @@ namespace Torritix.Pla.P1.MessageClient
             catch(FolderPathException ex)
             {
                 ExceptionReachedEventArgs args = new ExceptionReachedEventArgs(ex);
-                Task.Run(() => ExceptionEvent?.Invoke(this, args));
+                ExceptionReached(this, args);
             }
             catch (Exception ex)
             {
@@ -715,7 +715,7 @@ namespace Torritix.Pla.P1.MessageClient
                 result.Message = eventProcess;
                 SDKLogger.Error(traceData, eventProcess, ex);
                 ExceptionReachedEventArgs args = new ExceptionReachedEventArgs(ex);
-                Task.Run(() => ExceptionEvent?.Invoke(this, args));
+                ExceptionReached(this, args);
             }
             catch (ServicePolicyException ex)
             {
@@ -724,7 +724,7 @@ namespace Torritix.Pla.P1.MessageClient
                 result.Message = eventProcess;
                 SDKLogger.Error(traceData, eventProcess, ex);
                 ExceptionReachedEventArgs args = new ExceptionReachedEventArgs(ex);
-                Task.Run(() => ExceptionEvent?.Invoke(this, args));
+                ExceptionReached(this, args);
             }
             catch (ProxySettingException ex)
             {
@@ -733,7 +733,7 @@ namespace Torritix.Pla.P1.MessageClient
                 result.Message = eventProcess;
                 SDKLogger.Error(traceData, eventProcess, ex);
                 ExceptionReachedEventArgs args = new ExceptionReachedEventArgs(ex);
-                Task.Run(() => ExceptionEvent?.Invoke(this, args));
+                ExceptionReached(this, args);
             }
             catch (Exception ex)
             {
