@@ -506,7 +506,6 @@ namespace Torritix.Pla.P1.MessageClient
             {
                 throw new ArgumentException("This type of software event is not supported", nameof(eventType));
             }
-            string eventJson = string.Empty;
             string eventProcess = string.Empty;
             try
             {
@@ -529,7 +528,6 @@ namespace Torritix.Pla.P1.MessageClient
         {
             if (string.IsNullOrEmpty(eventTag))
                 throw new ArgumentException("Custom event tag cannot be empty", nameof(eventTag));
-            string eventJson = string.Empty;
             string eventProcess = string.Empty;
             try
             {
@@ -551,7 +549,6 @@ namespace Torritix.Pla.P1.MessageClient
         {
             if (string.IsNullOrEmpty(eventTag))
                 throw new ArgumentException("Custom event tag cannot be empty", nameof(eventTag));            
-            string eventJson = string.Empty;
             string eventProcess = string.Empty;
             try
             {
@@ -578,7 +575,6 @@ namespace Torritix.Pla.P1.MessageClient
             if (eventValue.Any(data => string.IsNullOrEmpty(data.Key))) 
                 throw new ArgumentException("Event value data cannot be empty", nameof(eventValue));
 
-            string eventJson = string.Empty;
             string eventProcess = string.Empty;
             try
             {
@@ -888,7 +884,6 @@ namespace Torritix.Pla.P1.MessageClient
             {
                 throw new ArgumentException("This type of hardware event is not supported", nameof(eventType));
             }
-            string eventJson = string.Empty;
             string eventProcess = string.Empty;
             try
             {

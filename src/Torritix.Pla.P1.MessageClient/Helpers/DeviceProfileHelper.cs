@@ -85,8 +85,8 @@ namespace Torritix.Pla.P1.MessageClient
 
             subKey = keyName.Substring(i + 1, keyName.Length - i - 1);
 
-            KeyAccess responsiveAccess = (KeyAccess)((isWritable ? KeyAccess.KeyWrite : KeyAccess.KeyRead) |
-                    (view == RegistryView.Registry32 ? KeyAccess.KeyWow6432Key : KeyAccess.KeyWow6464Key));
+            KeyAccess responsiveAccess = (isWritable ? KeyAccess.KeyWrite : KeyAccess.KeyRead) |
+                    (view == RegistryView.Registry32 ? KeyAccess.KeyWow6432Key : KeyAccess.KeyWow6464Key);
 
             IntPtr hkResult = IntPtr.Zero;
 

@@ -99,8 +99,7 @@ namespace Torritix.Pla.P1.MessageClient
             }
             else if (ValidateProxy(proxySetting))
             {
-                WebProxy wp = null;
-                wp = new WebProxy($"{ proxySetting.ProxyUri.ToString()}:{proxySetting.ProxyUri.Port}", false)
+                WebProxy wp = new WebProxy($"{ proxySetting.ProxyUri.ToString()}:{proxySetting.ProxyUri.Port}", false)
                 {
                     UseDefaultCredentials = false,
                     Credentials = new NetworkCredential(proxySetting.Username, proxySetting._password, proxySetting.Domain)
@@ -228,14 +227,10 @@ namespace Torritix.Pla.P1.MessageClient
 
         internal static System.Guid GetDeviceApplicationId(string apiKey, string folderPath)
         {
-            System.Guid daid = System.Guid.Empty;
-
             string filePath = SettingHelper.GetFolderPath(folderPath);
             filePath = filePath + Path.DirectorySeparatorChar + SettingHelper.GetSubFolderName(apiKey) + Path.DirectorySeparatorChar + apiKey + SettingHelper.GetApplicationFileExtention();
 
-            daid = FileHelper.GetDeviceApplicationIdFromFile(filePath);
-
-            return daid;
+            return FileHelper.GetDeviceApplicationIdFromFile(filePath);
         }
 
         internal static List<EndPointInfo> GetEndPointInfo(MessageClientConfiguration configuration, string deviceId, string geoId)
@@ -1147,8 +1142,7 @@ namespace Torritix.Pla.P1.MessageClient
                         }
                         else if (ValidateProxy(configuration.UserProxy))
                         {
-                            WebProxy wp = null;
-                            wp = new System.Net.WebProxy($"{ configuration.UserProxy.ProxyUri.ToString()}:{configuration.UserProxy.ProxyUri.Port}", false)
+                            WebProxy wp = new System.Net.WebProxy($"{ configuration.UserProxy.ProxyUri.ToString()}:{configuration.UserProxy.ProxyUri.Port}", false)
                             {
                                 UseDefaultCredentials = false,
                                 Credentials = new NetworkCredential(configuration.UserProxy.Username, configuration.UserProxy._password, configuration.UserProxy.Domain)

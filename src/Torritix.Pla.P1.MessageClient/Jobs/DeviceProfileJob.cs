@@ -16,7 +16,6 @@ namespace Torritix.Pla.P1.MessageClient
 
             try
             {
-                var jobKey = context.JobDetail.Key;
                 var dataMap = context.JobDetail.JobDataMap;
 
                 var folderPath = dataMap.GetString(DeviceProfileJob.Key_Folder_Path);
