@@ -579,11 +579,11 @@ namespace Torritix.Pla.P1.MessageClient
             try
             {
                 eventProcess = "Get Generic event profile";
-                SoftwareComplexEvent metric = new SoftwareComplexEvent(eventTag, eventValue, true);
-                traceData["EUID"] = metric.EventUniqueId.ToString();
+                SoftwareComplexEvent complexEvent = new SoftwareComplexEvent(eventTag, eventValue, true);
+                traceData["EUID"] = complexEvent.EventUniqueId.ToString();
                 eventProcess = "Get event json";
 
-                return metric.GetEventJson();
+                return complexEvent.GetEventJson();
             }
             catch (Exception ex)
             {

@@ -85,12 +85,12 @@ namespace Torritix.Pla.P1.MessageClient
 
             subKey = keyName.Substring(i + 1, keyName.Length - i - 1);
 
-            KeyAccess responsiveAccess = (isWritable ? KeyAccess.KeyWrite : KeyAccess.KeyRead) |
+            KeyAccess desiredAccess = (isWritable ? KeyAccess.KeyWrite : KeyAccess.KeyRead) |
                     (view == RegistryView.Registry32 ? KeyAccess.KeyWow6432Key : KeyAccess.KeyWow6464Key);
 
             IntPtr hkResult = IntPtr.Zero;
 
-            if (RegOpenKeyEx(rootUint, subKey, 0, responsiveAccess, ref hkResult) == 0)
+            if (RegOpenKeyEx(rootUint, subKey, 0, desiredAccess, ref hkResult) == 0)
             { //0 is no error - RegOpenKeyEx returns 0 on success.
                 return RegistryKey.FromHandle(new Microsoft.Win32.SafeHandles.SafeRegistryHandle(hkResult, true));
             }

@@ -409,10 +409,10 @@ namespace Torritix.Pla.P1.MessageClient
             long batchMemorySize = 0;
             int batchCount = 0;
             int retryCount = 0;
-            List<string> eventIdList = new List<string>();
+            List<string> batchFileList = new List<string>();
             List<string> eventJsonList = new List<string>();
             List<string> invalidEventFileList = new List<string>();
-            bool settingFileExists = true;
+            bool rebuildProfile = true;
             EventHubClient eventHubClient = null;
             MessagingFactory messagingFactory = null;
             EventHubSender eventHubSender = null;
@@ -453,16 +453,16 @@ namespace Torritix.Pla.P1.MessageClient
 
                         if (profileData == null)
                         {
-                            settingFileExists = true;
+                            rebuildProfile = true;
                         }
                         else
                         {
-                            settingFileExists = false;
+                            rebuildProfile = false;
                         }
                     }
 
                     //--Check setting file exists.
-                    if (settingFileExists)
+                    if (rebuildProfile)
                     {
                         step = "Building device profile";
                         profileData = BuildAndSaveProfile(profileFilePath);
@@ -647,7 +647,7 @@ namespace Torritix.Pla.P1.MessageClient
                                                 step = "Add message to batch";
                                                 eventJsonList.Add(enrichMessage);
                                                 eventList.Add(eventData);
-                                                eventIdList.Add(eventFile);
+                                                batchFileList.Add(eventFile);
                                                 uniqueIdList.Add(MessageTransformer.ValueFromFields(fields, "EUID"));
                                                 continue;
                                             }
@@ -749,7 +749,7 @@ namespace Torritix.Pla.P1.MessageClient
                                     eventJsonList.Clear();
 
                                     step = "Mark sent files for cleanup";
-                                    FileHelper.DeleteFiles(eventWorkingFolderPath, eventIdList);
+                                    FileHelper.DeleteFiles(eventWorkingFolderPath, batchFileList);
 
                                     //--Cleanup empty directories
                                     FileHelper.DeleteEmptyDirectory(folderPath);
@@ -798,7 +798,7 @@ namespace Torritix.Pla.P1.MessageClient
                             invalidEventFileList.Clear();
                         }
 
-                        eventIdList.Clear();
+                        batchFileList.Clear();
 
                     } while (FileHelper.IsMessagesAvailableToSend(folderPath,SettingHelper.GetSendThresholdInSeconds()) && retryCount <= SettingHelper.GetBatchSendRetryCount());
                 }
